@@ -154,7 +154,7 @@ public partial class MainWindow : Window
         // Each anchor also records licence, trial or registration state in the books database,
         // under its own key, tied to the machine's short id.
         _licenceService = new LicenceService(
-            AppPaths.Root,
+            _appDataDir,
             new HttpClient { BaseAddress = new Uri(LicenceApiBaseUrl) },
             null,
             new IStateAnchor[] { new StoreStateAnchor(_store, MachineCodeShortId(), "renvivo:support") });
