@@ -112,18 +112,9 @@ public sealed class LicenceService
     private DateOnly Today()
     {
         var today = _clock();
-        foreach (var anchor in _anchors)
-        {
-            try
-            {
-                using var doc = JsonDocument.Parse(anchor.Read() ?? "");
-                if (DateOnly.TryParse(doc.RootElement.GetProperty("lastSeen").GetString(), out var seen) && seen > today)
-                    today = seen;
-            }
-            catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException) { }
-        }
-        var record = JsonSerializer.Serialize(new { lastSeen = today.ToString("yyyy-MM-dd") });
-        foreach (var anchor in _anchors) anchor.Write(record);
+        foreach (var copy in StateCopies.Read(null, _anchors, out _))
+            if (StateCopies.Day(copy, "lastSeen") is { } seen && seen > today) today = seen;
+        StateCopies.Write(null, _anchors, new { lastSeen = StateCopies.Text(today) });
         return today;
     }
 
