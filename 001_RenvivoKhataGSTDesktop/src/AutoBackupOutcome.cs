@@ -20,8 +20,3 @@ public sealed record AutoBackupOutcome(bool Ran, string Reason, IReadOnlyList<st
     /// </summary>
     public static AutoBackupOutcome Skipped(string reason) => new(false, reason, Array.Empty<string>(), null);
 }
-
-/// <summary>
-/// One recovery point: the scope it belongs to and where its copy is.
-/// </summary>
-public sealed record BackupScope(string Company, string Year, string File, string? Vault);

@@ -6,9 +6,4 @@ namespace Renvivo.KhataGST.Desktop;
 /// <see cref="AutoBackupService.RunOnClose()"/> then takes, computed without taking
 /// it.
 /// </summary>
-public sealed record BackupPlan(
-    bool Run,
-    string Reason,
-    IReadOnlyList<(string Company, string Year)> Years,
-    // True when the copy would also write the whole-database file.
-    bool WouldStamp = false);
+public sealed partial record BackupPlan;

@@ -10,7 +10,7 @@ namespace Renvivo.KhataGST.Desktop;
 /// <para><see cref="Steps"/> counts every item, plus one more when
 /// <see cref="Whole"/> is set.</para>
 /// </summary>
-public sealed record BackupPlan(
+public sealed partial record BackupPlan(
     bool Needed,
     string? Reason,
     IReadOnlyList<(string Path, string Where)> Items,

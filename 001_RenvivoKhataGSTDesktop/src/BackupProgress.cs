@@ -4,7 +4,7 @@ namespace Renvivo.KhataGST.Desktop;
 /// One step of a backup, reported as it completes. <c>Done</c> reaching
 /// <c>Total</c> is how the end of the work is told apart from a hang.
 /// </summary>
-public sealed record BackupProgress(
+public sealed partial record BackupProgress(
     int Done,
     int Total,
     string Company,
