@@ -195,7 +195,7 @@ public sealed class AutoBackupService
                 // through Safe; company "Shop A" and year "2024" give Shop_A-2024- followed by the
                 // time.
                 var file = Path.Combine(YearBackupDir,
-                    $"{Safe(company)}-{Safe(year)}-{DateTime.Now:yyyy-MM-dd-HHmmss}.welrelia");
+                    $"{Safe(company)}-{Safe(year)}-{DateTime.Now:yyyy-MM-dd-HHmmss}{StorageNames.BackupExt}");
                 Report(CompanyName(company), year, Path.GetFileName(file));
                 try
                 {
@@ -223,7 +223,7 @@ public sealed class AutoBackupService
             {
                 // Named by date only, so every whole-database backup made on one day shares this
                 // file name.
-                var db = Path.Combine(BackupDir, $"khatagst-{DateTime.Now:yyyy-MM-dd}.welrelia");
+                var db = Path.Combine(BackupDir, $"khatagst-{DateTime.Now:yyyy-MM-dd}{StorageNames.BackupExt}");
                 Report("", "", Path.GetFileName(db));
                 try
                 {
@@ -437,7 +437,7 @@ public sealed class AutoBackupService
     /// together.
     /// </summary>
     private static readonly string[] WholeGlobs =
-        StorageNames.GlobsFor("khatagst-*", new[] { ".welrelia", ".db" });
+        StorageNames.GlobsFor("khatagst-*", new[] { StorageNames.BackupExt, StorageNames.LegacyExt });
 
     internal static void Prune(string dir, string[] patterns, int keepDays)
     {
