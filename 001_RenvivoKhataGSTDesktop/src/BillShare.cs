@@ -3,6 +3,7 @@
  * (RENVIVO_SHARE_API, read the way MainWindow reads its licence API address) and the link comes
  * back. Any failure comes back as a plain sentence, never an exception.
  */
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 

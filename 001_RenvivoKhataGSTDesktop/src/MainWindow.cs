@@ -173,6 +173,39 @@ public partial class MainWindow : Window
 
         Loaded += OnLoaded;
         Closing += OnClosing;
+        // Windows is logging off or shutting down: there is no time for the backup window, so
+        // OnClosing skips it and OnClosed runs the backup without one.
+        Application.Current.SessionEnding += (_, _) => _sessionEnding = true;
+        FitToWorkArea();
+    }
+
+    /// <summary>
+    /// The page's assets, the markers its source carries, and the keys that would reload,
+    /// navigate, zoom or open developer tools in the hosted page.
+    /// </summary>
+    static MainWindow()
+    {
+        SourceMarkers = new[] { "chrome.webview.hostObjects.renvivo", "SendMailBackupIfDue", "KhataGST start page" };
+        WebAssets = LoadWebAssets();
+        SwallowedKeys = new[]
+        {
+            Key.F5, Key.F12, Key.BrowserBack, Key.BrowserForward, Key.BrowserRefresh, Key.BrowserStop,
+            Key.BrowserSearch, Key.BrowserFavorites, Key.BrowserHome,
+        };
+        SwallowedCtrlKeys = new[] { Key.R, Key.F5, Key.OemPlus, Key.Add, Key.OemMinus, Key.Subtract, Key.D0, Key.NumPad0 };
+    }
+
+    /// <summary>
+    /// Opens at the usual size unless the screen's work area is smaller, centred and kept on it.
+    /// </summary>
+    private void FitToWorkArea()
+    {
+        Rect area = SystemParameters.WorkArea;
+        (double width, double height) = WindowFit.Fit(1280, 800, area.Width, area.Height);
+        (double left, double top) = WindowFit.Clamp(area.Left + (area.Width - width) / 2, area.Top + (area.Height - height) / 2,
+            width, height, area.Left, area.Top, area.Width, area.Height);
+        WindowStartupLocation = WindowStartupLocation.Manual;
+        (Width, Height, Left, Top) = (width, height, left, top);
     }
 
     /// <summary>
