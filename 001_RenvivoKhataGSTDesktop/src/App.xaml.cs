@@ -3,12 +3,9 @@
  * a machine-wide mutex name from a hash of the program folder. Copies in different folders can
  * therefore run side by side, while a second copy from the same folder is turned away. A copy
  * launched with the restart flag instead waits for the old copy to release the mutex. AppPaths
- * resolves the data root once, on the first read of Root, and each sub-folder property creates its
- * folder under that root. IsPortable and FallbackReason are set by that resolution, so they hold
- * their defaults until Root has been read.
+ * (AppPaths.cs) resolves the data root.
  */
 using System.IO;
-using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Windows;
 
