@@ -62,6 +62,9 @@ public partial class App : Application
             MessageBox.Show(
                 "KhataGST is already running.",
                 "KhataGST", MessageBoxButton.OK, MessageBoxImage.Information);
+            // Shutdown is only posted, and the startup window would still be built after this
+            // returns, opening the same books: clearing StartupUri stops that.
+            StartupUri = null;
             Shutdown();
             // Returning here skips the exception hook and base.OnStartup, which raises the Startup
             // event.

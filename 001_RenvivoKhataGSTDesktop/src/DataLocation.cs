@@ -22,7 +22,7 @@ public static class DataLocation
         var folder = DefaultFolder;
         AdoptLegacyBooks(configDir, folder);
         if (AppPaths.IsWritable(folder)) return folder;
-        return Path.Combine(AppPaths.Root, "Data");
+        return Path.Combine(AppPaths.AppRoot, "Data");
     }
 
     static void AdoptLegacyBooks(string configDir, string books)
