@@ -50,6 +50,16 @@ public class BackupTests
         Assert.DoesNotContain(YearB + "sales", rows.Keys);
         Assert.True(File.Exists(second.Scopes.Single().Vault));
         Assert.Contains("\"ran\": true", AutoBackupService.LastRunJson(config));
+
+        // A year whose copy fails stays due, though the other year was copied.
+        store.Set(YearA + "sales", "[1,4]");
+        store.Set(YearB + "sales", "[2,5]");
+        for (var s = 0; s < 10; s++)
+            Directory.CreateDirectory(Path.Combine(backup.YearBackupDir, $"b-2025-26-{DateTime.Now.AddSeconds(s):yyyy-MM-dd-HHmmss}{StorageNames.BackupExt}"));
+        var partial = backup.RunOnClose();
+        Assert.True(partial.Ran);
+        Assert.NotNull(partial.Error);
+        Assert.Equal(("B Mart", "2025-26"), backup.Plan().Items.Single(i => i.Path == "B Mart"));
     }
 
     [Fact]

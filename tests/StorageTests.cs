@@ -194,5 +194,14 @@ public class StorageTests
         Assert.False(stranger.Hello().Ok);
         Assert.Contains("not paired", stranger.LastError);
         Assert.True(stranger.Online);
+
+        // An unpaired caller is turned away before any body it declares is waited for.
+        using var raw = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+        var stream = raw.GetStream();
+        stream.Write(Encoding.ASCII.GetBytes("POST /v1/set HTTP/1.1\r\nContent-Length: 50000000\r\n\r\n"));
+        stream.ReadTimeout = 5000;
+        var status = new byte[12];
+        stream.ReadExactly(status);
+        Assert.Equal("HTTP/1.1 401", Encoding.ASCII.GetString(status));
     }
 }

@@ -168,6 +168,7 @@ public sealed class AutoBackupService
 
             var files = new List<string>();
             var scopes = new List<BackupScope>();
+            var copied = new List<(string, string)>();
             // Only the first failure reaches the outcome; later ones go to the log alone.
             string? firstError = null;
 
@@ -208,6 +209,7 @@ public sealed class AutoBackupService
                     files.Add(file);
                     var copy = CopyToVault(file, "Years");
                     scopes.Add(new BackupScope(CompanyName(company), year, file, copy));
+                    copied.Add((company, year));
                     // Counted only after success, so a failed year leaves done short of steps.
                     done++;
                     Report(CompanyName(company), year, Path.GetFileName(file));
@@ -282,15 +284,18 @@ public sealed class AutoBackupService
                 // Written in round-trip format, so Parse reads the same instant back on the next
                 // close.
                 var stampedUtc = DateTime.UtcNow.ToString("O");
-                // Earlier per-year times are kept and only this run's years are overwritten, under
-                // keys of company id and year joined by a space.
-                var years2 = ReadMarker().Years ?? new Dictionary<string, string>();
-                foreach (var (company, year) in years)
+                // Earlier per-year times are kept and only this run's copied years are
+                // overwritten, under keys of company id and year joined by a space.
+                var old = ReadMarker();
+                var years2 = old.Years ?? new Dictionary<string, string>();
+                foreach (var (company, year) in copied)
                     years2[company + " " + year] = stampedUtc;
-                WriteMarker(new Marker(stampedUtc, years2));
+                // After a failed step the last backup time stays and the flags stay set, so the
+                // next close copies what failed again.
+                WriteMarker(new Marker(firstError is null ? stampedUtc : old.LastBackupUtc, years2));
                 // Flags are cleared after the marker is written, so the next close compares
                 // against this run.
-                _store.ClearChanges();
+                if (firstError is null) _store.ClearChanges();
                 Log("backed up (" + reason + "): " + string.Join(", ", files.Select(Path.GetFileName)));
             }
 
@@ -496,7 +501,7 @@ public sealed class AutoBackupService
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_logPath)!);
             // Each line starts with a sortable local timestamp.
-            File.AppendAllText(_logPath, $"{DateTime.Now:u}  {message}{Environment.NewLine}", Encoding.ASCII);
+            File.AppendAllText(_logPath, $"{DateTime.Now:u}  {message}{Environment.NewLine}", Encoding.UTF8);
         }
         catch { /* logging never breaks the close */ }
     }

@@ -116,9 +116,12 @@ public sealed class CounterServer : IDisposable
         while (!ct.IsCancellationRequested && _running)
         {
             TcpClient client;
-            // No token is passed to the accept call, so the loop ends only when Dispose stops the
-            // listener, the pending accept throws, and the catch breaks out.
+            // No token is passed to the accept call, so the loop ends only when Dispose clears the
+            // running flag and stops the listener, the pending accept throws, and the catch breaks
+            // out. A socket error while the server is still running, such as a client resetting
+            // during the handshake, only skips that connection.
             try { client = await _listener.AcceptTcpClientAsync(); }
+            catch (SocketException) when (_running) { continue; }
             catch { break; }
             // Not awaited, so a slow client never holds up the next accept.
             _ = ServeAsync(client);
@@ -137,7 +140,7 @@ public sealed class CounterServer : IDisposable
                 // pending I/O is cancelled and the exception is swallowed below, which just closes
                 // the connection.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-                var req = await ReadRequestAsync(new SocketReader(stream), cts.Token);
+                var req = await ReadRequestAsync(new SocketReader(stream), _token, cts.Token);
                 // A malformed, oversized or truncated request comes back as null and gets a 400.
                 if (req is null)
                 {
@@ -151,10 +154,10 @@ public sealed class CounterServer : IDisposable
     }
 
     /// <summary>
-    /// Reads the head byte by byte up to the blank line, then the body, through the same
-    /// SocketReader. Bytes buffered past the head therefore stay available for the body.
+    /// Reads the head byte by byte up to the blank line, then a paired caller's body, through
+    /// the same SocketReader. Bytes buffered past the head therefore stay available for the body.
     /// </summary>
-    static async Task<Req?> ReadRequestAsync(SocketReader reader, CancellationToken ct)
+    static async Task<Req?> ReadRequestAsync(SocketReader reader, string token, CancellationToken ct)
     {
         var head = new MemoryStream();
         int match = 0;
@@ -200,6 +203,9 @@ public sealed class CounterServer : IDisposable
             // name are skipped. Lookups ignore case through the dictionary's comparer.
             req.Headers[line[..colon].Trim()] = line[(colon + 1)..].Trim();
         }
+
+        // An unpaired caller's body is never read or allocated; HandleAsync answers it with 401.
+        if (!string.Equals(req.Header("X-Renvivo-Token"), token, StringComparison.Ordinal)) return req;
 
         // Chunked encoding wins when a request sends both it and Content-Length.
         if (string.Equals(req.Header("Transfer-Encoding"), "chunked", StringComparison.OrdinalIgnoreCase))

@@ -803,7 +803,7 @@ public class HostBridge
         var rows = new List<PrinterRow>();
         var def = "";
 
-        try { def = System.Printing.LocalPrintServer.GetDefaultPrintQueue()?.FullName ?? ""; }
+        try { using var queue = System.Printing.LocalPrintServer.GetDefaultPrintQueue(); def = queue?.FullName ?? ""; }
         catch { /* no default is a legitimate answer */ }
 
         using var server = new System.Printing.LocalPrintServer();
@@ -1153,16 +1153,18 @@ public class HostBridge
 
     /// <summary>
     /// Also into the vault, when there is one. Best-effort: the main backup already exists, so a failure here is only logged.
+    /// Says whether the copy was written.
     /// </summary>
-    private void CopyToVault(string source)
+    private bool CopyToVault(string source)
     {
         try
         {
             var dir = Vault.EnsureReady();
-            if (dir is null || !File.Exists(source)) return;
+            if (dir is null || !File.Exists(source)) return false;
             File.Copy(source, Path.Combine(dir, Path.GetFileName(source)), overwrite: true);
+            return true;
         }
-        catch (Exception ex) { LogSecurityEvent("vault copy skipped: " + ex.Message); }
+        catch (Exception ex) { LogSecurityEvent("vault copy skipped: " + ex.Message); return false; }
     }
 
     /// <summary>
@@ -1433,8 +1435,7 @@ public class HostBridge
             Prune(PrimaryBackupDir);
 
             path = target;
-            CopyToVault(target);
-            vaultPath = Path.Combine(Vault.Path0 ?? "", Path.GetFileName(target));
+            vaultPath = CopyToVault(target) ? Path.Combine(Vault.Path0 ?? "", Path.GetFileName(target)) : "";
             if ((Vault.Path0 ?? "").Length == 0) vaultPath = "";
         }
         catch (Exception ex)

@@ -224,9 +224,9 @@ internal static class MailBackup
 				isTest ? null : new[] { attachmentPath! }),
 			30000);
 
-		// Test sends are stamped too, so a successful test also resets the day count and the due
-		// flag.
-		Stamp(configDir, error.Length == 0, error, s.To);
+		// A successful test attaches no backup, so only a failed test is stamped beside real sends;
+		// the day count and the due flag follow the last backup that went.
+		if (!isTest || error.Length > 0) Stamp(configDir, error.Length == 0, error, s.To);
 		return error;
 	}
 

@@ -680,6 +680,8 @@ public partial class MainWindow : Window
                 return;
             }
 
+            // A machine that is neither owner nor client has no counter to reach.
+            if (_remote is null) return;
             (bool reachable, string helloError) = _remote.Hello();
             if (!reachable)
             {

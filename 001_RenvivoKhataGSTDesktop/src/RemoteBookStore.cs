@@ -125,8 +125,8 @@ namespace Renvivo.KhataGST.Desktop
             bool ok = r.Value.TryGetProperty("ok", out var o) && o.ValueKind == JsonValueKind.True;
             string err = r.Value.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String
                 ? e.GetString() ?? "" : "";
-            int renew = r.Value.TryGetProperty("renewWithin", out var w) && w.TryGetInt32(out int v)
-                ? v : 20;
+            int renew = r.Value.TryGetProperty("renewWithin", out var w) && w.ValueKind == JsonValueKind.Number
+                && w.TryGetInt32(out int v) ? v : 20;
             return (ok, err, renew);
         }
 
@@ -150,7 +150,8 @@ namespace Renvivo.KhataGST.Desktop
 
             // A missing or non-integer protocol reads as 0, so an owner that reports nothing is
             // refused with "contract 0, this one 1".
-            int theirs = r.Value.TryGetProperty("protocol", out var p) && p.TryGetInt32(out int v) ? v : 0;
+            int theirs = r.Value.TryGetProperty("protocol", out var p) && p.ValueKind == JsonValueKind.Number
+                && p.TryGetInt32(out int v) ? v : 0;
             if (theirs != 1)
                 return (false,
                     $"The main counter is running a different version of KhataGST " +
@@ -203,8 +204,18 @@ namespace Renvivo.KhataGST.Desktop
                 LastError = "";
                 if (string.IsNullOrWhiteSpace(raw)) return null;
                 // Clone detaches the element from the parsed document, so it stays readable after
-                // this method returns.
-                return JsonDocument.Parse(raw).RootElement.Clone();
+                // the document is disposed. A body that is not JSON, such as a plain-text error
+                // page, still came from a reachable counter.
+                try
+                {
+                    using var doc = JsonDocument.Parse(raw);
+                    return doc.RootElement.Clone();
+                }
+                catch (JsonException)
+                {
+                    LastError = $"The main counter gave an answer this one could not read ({(int)response.StatusCode}).";
+                    return null;
+                }
             }
             catch (Exception ex)
             {

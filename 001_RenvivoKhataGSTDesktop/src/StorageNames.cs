@@ -276,14 +276,16 @@ namespace Renvivo.KhataGST.Desktop
 
                 using var cmd = link.CreateCommand();
                 // TRUNCATE writes every log page into the main file and resets the log to empty,
-                // so copying the main file alone carries all the data.
+                // so copying the main file alone carries all the data. A first column of 1 means a
+                // reader or writer blocked it.
                 cmd.CommandText = "PRAGMA wal_checkpoint(TRUNCATE);";
-                cmd.ExecuteNonQuery();
+                if (System.Convert.ToInt64(cmd.ExecuteScalar()) != 0)
+                    throw new System.InvalidOperationException("the write-ahead log could not be folded in");
             }
-            catch
+            catch when (!File.Exists(path + "-wal") || new FileInfo(path + "-wal").Length == 0)
             {
-                // No checkpoint is not failure: the copy is still verified before the
-                // original is removed.
+                // No checkpoint is not failure when there is no log to fold in. A log that still
+                // holds pages sends the failure on, and the original stays where it is.
             }
             // This runs even when the checkpoint failed, so no pooled connection holds the file
             // open during the copy.
