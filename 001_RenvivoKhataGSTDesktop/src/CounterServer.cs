@@ -415,12 +415,12 @@ public sealed class CounterServer : IDisposable
 
     /// <summary>
     /// Clone detaches the root element from its JsonDocument, so the returned element stays usable
-    /// on its own.
+    /// once the document is disposed.
     /// </summary>
     static JsonElement ReadBody(Req req)
     {
         if (string.IsNullOrWhiteSpace(req.Body)) return default;
-        try { return JsonDocument.Parse(req.Body).RootElement.Clone(); }
+        try { using var doc = JsonDocument.Parse(req.Body); return doc.RootElement.Clone(); }
         catch (JsonException) { return default; }
     }
 
