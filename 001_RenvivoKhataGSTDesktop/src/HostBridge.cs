@@ -1153,18 +1153,19 @@ public class HostBridge
 
     /// <summary>
     /// Also into the vault, when there is one. Best-effort: the main backup already exists, so a failure here is only logged.
-    /// Says whether the copy was written.
+    /// Returns the copy's path, or null when it was not written.
     /// </summary>
-    private bool CopyToVault(string source)
+    private string? CopyToVault(string source)
     {
         try
         {
             var dir = Vault.EnsureReady();
-            if (dir is null || !File.Exists(source)) return false;
-            File.Copy(source, Path.Combine(dir, Path.GetFileName(source)), overwrite: true);
-            return true;
+            if (dir is null || !File.Exists(source)) return null;
+            var to = Path.Combine(dir, Path.GetFileName(source));
+            File.Copy(source, to, overwrite: true);
+            return to;
         }
-        catch (Exception ex) { LogSecurityEvent("vault copy skipped: " + ex.Message); return false; }
+        catch (Exception ex) { LogSecurityEvent("vault copy skipped: " + ex.Message); return null; }
     }
 
     /// <summary>
@@ -1435,8 +1436,7 @@ public class HostBridge
             Prune(PrimaryBackupDir);
 
             path = target;
-            vaultPath = CopyToVault(target) ? Path.Combine(Vault.Path0 ?? "", Path.GetFileName(target)) : "";
-            if ((Vault.Path0 ?? "").Length == 0) vaultPath = "";
+            vaultPath = CopyToVault(target) ?? "";
         }
         catch (Exception ex)
         {
