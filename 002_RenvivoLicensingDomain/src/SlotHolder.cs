@@ -1,1 +1,0 @@
-namespace Renvivo.Licensing.Domain;
