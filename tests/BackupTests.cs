@@ -150,7 +150,7 @@ public class BackupTests
     {
         var root = TestKit.TempDir();
         var vault = new BackupVault(Path.Combine(root, "Data"), root, _ => { });
-        Assert.Equal(Path.Combine(root, "Vault"), vault.Path0);
+        Assert.Equal(Path.Combine(root, "Vault"), vault.Folder);
         Assert.False(vault.Unlock());
         var dir = vault.EnsureReady()!;
         File.WriteAllText(Path.Combine(dir, "khatagst-old.anedsave"), "1");

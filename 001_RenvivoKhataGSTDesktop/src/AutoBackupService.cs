@@ -268,7 +268,7 @@ public sealed class AutoBackupService
             Prune(YearBackupDir, StorageNames.BackupGlobs, KeepYearDays);
 
             // The vault's older copies age out too.
-            var vaultDir = _vault?.Path0;
+            var vaultDir = _vault?.Folder;
             if (vaultDir is not null)
             {
                 // The vault uses the same layout and limits as the local folders: whole files at
@@ -287,12 +287,12 @@ public sealed class AutoBackupService
                 // Earlier per-year times are kept and only this run's copied years are
                 // overwritten, under keys of company id and year joined by a space.
                 var old = ReadMarker();
-                var years2 = old.Years ?? new Dictionary<string, string>();
+                var yearStamps = old.Years ?? new Dictionary<string, string>();
                 foreach (var (company, year) in copied)
-                    years2[company + " " + year] = stampedUtc;
+                    yearStamps[company + " " + year] = stampedUtc;
                 // After a failed step the last backup time stays and the flags stay set, so the
                 // next close copies what failed again.
-                WriteMarker(new Marker(firstError is null ? stampedUtc : old.LastBackupUtc, years2));
+                WriteMarker(new Marker(firstError is null ? stampedUtc : old.LastBackupUtc, yearStamps));
                 // Flags are cleared after the marker is written, so the next close compares
                 // against this run.
                 if (firstError is null) _store.ClearChanges();
@@ -326,7 +326,7 @@ public sealed class AutoBackupService
         // The two local folders come first, then the vault and the second folder when set; blanks
         // and duplicates are dropped.
         var places = new List<string> { YearBackupDir, BackupDir };
-        var vault = _vault?.Path0;
+        var vault = _vault?.Folder;
         if (!string.IsNullOrWhiteSpace(vault)) places.Add(vault);
         var second = _secondFolder();
         if (!string.IsNullOrWhiteSpace(second)) places.Add(second);

@@ -23,24 +23,24 @@ public sealed class BackupVault
         {
             var parent = Path.GetDirectoryName(Path.GetFullPath(booksDir).TrimEnd(Path.DirectorySeparatorChar));
             if (string.IsNullOrEmpty(parent)) parent = appRoot;
-            Path0 = string.IsNullOrWhiteSpace(parent) ? null : Path.Combine(parent, FolderName);
+            Folder = string.IsNullOrWhiteSpace(parent) ? null : Path.Combine(parent, FolderName);
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {
-            Path0 = null;
+            Folder = null;
         }
     }
 
     /// <summary>Where the vault is, or null when no folder can be named for it.</summary>
-    public string? Path0 { get; }
+    public string? Folder { get; }
 
     /// <summary>Creates and protects the vault; its path, or null with the reason logged.</summary>
     public string? EnsureReady()
     {
-        if (Path0 is null) { _log("no folder can be named for the protected backups"); return null; }
+        if (Folder is null) { _log("no folder can be named for the protected backups"); return null; }
         try
         {
-            var dir = Directory.CreateDirectory(Path0);
+            var dir = Directory.CreateDirectory(Folder);
             dir.Attributes |= FileAttributes.Hidden;
             if (OperatingSystem.IsWindows())
             {
@@ -48,7 +48,7 @@ public sealed class BackupVault
                 acl.AddAccessRule(DenyDelete());
                 dir.SetAccessControl(acl);
             }
-            return Path0;
+            return Folder;
         }
         catch (Exception ex)
         {
@@ -60,9 +60,9 @@ public sealed class BackupVault
     /// <summary>The backups in the vault and its Years folder, newest first.</summary>
     public List<FileInfo> Snapshots()
     {
-        if (Path0 is null) return new List<FileInfo>();
-        var all = StorageNames.Files(Path0, StorageNames.BackupGlobs);
-        all.AddRange(StorageNames.Files(Path.Combine(Path0, "Years"), StorageNames.BackupGlobs));
+        if (Folder is null) return new List<FileInfo>();
+        var all = StorageNames.Files(Folder, StorageNames.BackupGlobs);
+        all.AddRange(StorageNames.Files(Path.Combine(Folder, "Years"), StorageNames.BackupGlobs));
         all.Sort((a, b) => b.LastWriteTime.CompareTo(a.LastWriteTime));
         return all;
     }
@@ -70,10 +70,10 @@ public sealed class BackupVault
     /// <summary>Unhides the vault and lifts the deletion guard; whether that worked.</summary>
     public bool Unlock()
     {
-        if (Path0 is null || !Directory.Exists(Path0)) return false;
+        if (Folder is null || !Directory.Exists(Folder)) return false;
         try
         {
-            var dir = new DirectoryInfo(Path0);
+            var dir = new DirectoryInfo(Folder);
             dir.Attributes &= ~FileAttributes.Hidden;
             if (OperatingSystem.IsWindows())
             {

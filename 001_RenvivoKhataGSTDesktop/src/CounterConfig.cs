@@ -189,7 +189,7 @@ public sealed class CounterConfig
         // u.Port would overwrite the port the person chose. An authority that actually carries a
         // ":<digits>" is honoured; anything else takes the port the caller says.
         bool namesPort = Regex.IsMatch(s, @"^[a-z]+://[^/]+:\d+", RegexOptions.IgnoreCase);
-        var port2 = namesPort ? u.Port : port;
-        return $"{u.Scheme}://{u.Host}:{port2}";
+        var chosenPort = namesPort ? u.Port : port;
+        return $"{u.Scheme}://{u.Host}:{chosenPort}";
     }
 }

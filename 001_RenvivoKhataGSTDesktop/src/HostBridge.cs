@@ -1176,7 +1176,7 @@ public class HostBridge
         try
         {
             var vault = Vault;
-            var folder = vault.Path0;
+            var folder = vault.Folder;
             var snaps = vault.Snapshots();
             var newest = snaps.Count > 0 ? snaps[0].LastWriteTime.ToString("yyyy-MM-dd HH:mm") : "";
 
@@ -1219,7 +1219,7 @@ public class HostBridge
             return JsonSerializer.Serialize(new
             {
                 ok,
-                path = Vault.Path0 ?? "",
+                path = Vault.Folder ?? "",
                 error = ok ? "" : "Windows would not lift the protection on that folder."
             }, LicenceJsonOptions);
         }
@@ -1681,7 +1681,7 @@ public class HostBridge
         {
             (PrimaryBackupDir, "This computer"),
             (GetSecondBackupFolder(), "Second copy"),
-            (Vault.Path0 ?? "", "Protected folder")
+            (Vault.Folder ?? "", "Protected folder")
         };
 
         foreach (var d in OffsiteBackup.Drives())

@@ -157,7 +157,7 @@ public sealed class LocalStore : IBookStore, IDisposable
     {
         // Start time for `build_ms`; the figure stored therefore includes the parsing and all the
         // inserts.
-        var sw0 = DateTime.UtcNow;
+        var started = DateTime.UtcNow;
         if (string.IsNullOrWhiteSpace(companyId) || string.IsNullOrWhiteSpace(year))
             return AccFail("a company and a year are required");
 
@@ -309,7 +309,7 @@ public sealed class LocalStore : IBookStore, IDisposable
                         "so the reports will keep using the live engine");
                 }
 
-                var ms = (int)(DateTime.UtcNow - sw0).TotalMilliseconds;
+                var ms = (int)(DateTime.UtcNow - started).TotalMilliseconds;
                 // The stamp row is written last, after the balance check has passed. `built_at` is
                 // UTC to the second with a literal Z.
                 Exec(cn, tx, "INSERT OR REPLACE INTO acc_projection(scope,source_stamp,engine_version,built_at,voucher_count,build_ms) VALUES ($s,$st,$e,$b,$vc,$ms);",
