@@ -559,7 +559,7 @@ public class HostBridge
         if (w == 297 && h == 210) return "A4 landscape — " + size;
         if (w == 148 && h == 210) return "A5 — " + size;
         if (w == 210 && h == 148) return "A5 landscape — " + size;
-        if (w <= 120) return "Roll — " + size;
+        if (w <= PrinterSetup.RollMaxWidthMm) return "Roll — " + size;
         return size;
     }
 
@@ -1889,7 +1889,7 @@ public class HostBridge
     {
         try
         {
-            var owner = CounterConfig.NormaliseOwner(address ?? "", 8420);
+            var owner = CounterConfig.NormaliseOwner(address ?? "", CounterConfig.DefaultPort);
             if (owner.Length == 0)
                 return Fail("That does not look like an address. It should be the main counter's number, like 192.168.1.5:8420.");
 

@@ -16,9 +16,6 @@ public sealed record PrinterLimits(
 
 public static class PrinterPaper
 {
-    /// <summary>Paper no wider than this is a roll, as PaperLabel names it.</summary>
-    private const double RollMaxWidthMm = 120;
-
     /// <summary>The printer's paper limits; Known is false when they cannot be read.</summary>
     public static PrinterLimits Read(string printer)
     {
@@ -42,7 +39,7 @@ public static class PrinterPaper
                         Mm(sizes.Min(s => s.Width!.Value)), Mm(sizes.Min(s => s.Height!.Value)),
                         maxW, Mm(sizes.Max(s => s.Height!.Value)),
                         area is null ? maxW : Mm(area.ExtentWidth), area is null ? 0 : Mm(area.OriginWidth),
-                        true, maxW <= RollMaxWidthMm);
+                        true, maxW <= PrinterSetup.RollMaxWidthMm);
                 }
             }
         }

@@ -13,6 +13,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Renvivo.Licensing.Domain;
 
 namespace Renvivo.KhataGST.Desktop
 {
@@ -119,14 +120,14 @@ namespace Renvivo.KhataGST.Desktop
         public (bool Ok, string Error, int RenewWithin) AcquireSlot(string clientId, string machineName)
         {
             JsonElement? r = Call(HttpMethod.Post, "v1/slot", new { clientId, machineName });
-            // With no answer, the last error comes back with a renewal interval of 20, the same
+            // With no answer, the last error comes back with the usual heartbeat interval, the same
             // default used when renewWithin is missing or not an int.
-            if (r is null) return (false, LastError, 20);
+            if (r is null) return (false, LastError, CounterSlots.HeartbeatSeconds);
             bool ok = r.Value.TryGetProperty("ok", out var o) && o.ValueKind == JsonValueKind.True;
             string err = r.Value.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String
                 ? e.GetString() ?? "" : "";
             int renew = r.Value.TryGetProperty("renewWithin", out var w) && w.ValueKind == JsonValueKind.Number
-                && w.TryGetInt32(out int v) ? v : 20;
+                && w.TryGetInt32(out int v) ? v : CounterSlots.HeartbeatSeconds;
             return (ok, err, renew);
         }
 
@@ -152,10 +153,10 @@ namespace Renvivo.KhataGST.Desktop
             // refused with "contract 0, this one 1".
             int theirs = r.Value.TryGetProperty("protocol", out var p) && p.ValueKind == JsonValueKind.Number
                 && p.TryGetInt32(out int v) ? v : 0;
-            if (theirs != 1)
+            if (theirs != CounterServer.Protocol)
                 return (false,
                     $"The main counter is running a different version of KhataGST " +
-                    $"(contract {theirs}, this one {1}). " +
+                    $"(contract {theirs}, this one {CounterServer.Protocol}). " +
                     "Update both to the same version.");
             return (true, "");
         }
